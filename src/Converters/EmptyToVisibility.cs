@@ -1,0 +1,36 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace NimbusConfigurator.Converters
+{
+    public class EmptyToVisibility : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            Visibility resultVisible = Visibility.Visible;
+            try
+            {
+                if (value == null || string.IsNullOrEmpty(value.ToString()))
+                {
+                    resultVisible = Visibility.Visible;
+                }
+                else
+                {
+                    resultVisible = Visibility.Collapsed;
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+
+            return resultVisible;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value;
+        }
+    }
+}

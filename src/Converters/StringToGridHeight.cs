@@ -1,0 +1,33 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace NimbusConfigurator.Converters
+{
+    public class StringToGridHeight : IValueConverter
+    {
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            GridLength resultGridLength = new GridLength(0);
+            try
+            {
+                if (value != null && (String)value == (String)parameter)
+                {
+                    resultGridLength = GridLength.Auto;
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+
+            return resultGridLength;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace NimbusConfigurator
+{
+    public enum ModemStatus
+    {
+        None,
+        AuthenticateWait,
+        Idle,
+        ResponseWait
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Loads its XAML layout, an empty grid, and adds no logic of its own.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace NimbusConfigurator.View
+{
+    /// <summary>
+    /// Interaction logic for DistributerView.xaml
+    /// </summary>
+    public partial class DistributerView : UserControl
+    {
+        public DistributerView()
+        {
+            InitializeComponent();
+        }
+    }
+}
