@@ -713,7 +713,7 @@ namespace NimbusConfigurator.ViewModel
                 return;
             }
 
-            ChangePasswordWindow changePasswordWindow = new ViewModel.ChangePasswordWindow(m_GatewayComms);
+            ChangePasswordWindow changePasswordWindow = new ChangePasswordWindow(m_GatewayComms);
 
             changePasswordWindow.ShowDialog();
         }
