@@ -1857,7 +1857,7 @@ namespace NimbusConfigurator
                 {
                     if (cmdComplete.Handler != null)
                     {
-                        cmdComplete.CallHandler(bError == false, ParseError(sData[0], "+PSAL: "));
+                        cmdComplete.CallHandler(bError == false, ParseError(sData[0], "+PMODE: "));
                     }
                     else
                     {
@@ -1959,7 +1959,7 @@ namespace NimbusConfigurator
                 {
                     if (cmdComplete.Handler != null)
                     {
-                        cmdComplete.CallHandler(bError == false,ParseError(sData[0],"+PSAL: "));
+                        cmdComplete.CallHandler(bError == false,ParseError(sData[0],"+PETHER: "));
                     }
                     else if(sData.Length > 2)
                     {
