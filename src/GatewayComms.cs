@@ -1561,7 +1561,7 @@ namespace NimbusConfigurator
                             // Record when the message was sent for timeout handling later.
                             m_PendingRequest.SentTime = DateTime.Now;
                         }
-                        if (m_PendingRequest.IsRestart)
+                        if (m_PendingRequest?.IsRestart == true)
                         {
                             // Close the port and then re-open it
                             m_SerialPort.Close();
