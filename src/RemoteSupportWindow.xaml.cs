@@ -19,7 +19,7 @@ namespace NimbusConfigurator
             DataContext = this;
 
             m_GatewayComms = Comms;
-            m_Simulator = new GatewaySimulator(Comms.IMEI, "remote-support.example", 54536);
+            m_Simulator = new GatewaySimulator(Comms.IMEI, Properties.Settings.Default.RemoteSupportHost, Properties.Settings.Default.RemoteSupportPort);
             m_Simulator.ATCommand += m_Simulator_ATCommand;
             m_Simulator.Start();
 

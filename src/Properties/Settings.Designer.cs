@@ -22,5 +22,23 @@ namespace NimbusConfigurator.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("remote-support.example")]
+        public string RemoteSupportHost {
+            get {
+                return ((string)(this["RemoteSupportHost"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("54536")]
+        public int RemoteSupportPort {
+            get {
+                return ((int)(this["RemoteSupportPort"]));
+            }
+        }
     }
 }

@@ -15,6 +15,13 @@ namespace NimbusConfigurator.Tests
         public readonly GatewayStandIn Gateway = new GatewayStandIn();
         public GatewayComms Comms;
 
+        static Harness()
+        {
+            // The tests block pool threads while they wait; without spare ones the program's socket
+            // callbacks wait for new threads, and the remote-support link reads two packets as one.
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public Harness(Action<GatewayStandIn> setUp = null)
         {
             setUp?.Invoke(Gateway);

@@ -1,0 +1,54 @@
+extern alias stubs;
+using System.IO;
+using stubs::StandIns;
+using Xunit;
+
+namespace NimbusConfigurator.Tests
+{
+    public class RemoteSupportTests
+    {
+        [Fact]
+        public void ServerCommandsReachTheGatewayAndItsAnswersAreUploaded()
+        {
+            StringWriter output = new StringWriter();
+            TextWriter console = TextWriter.Synchronized(output);
+            RemoteSupportStandIn server = new RemoteSupportStandIn(0, console);
+            server.Start();
+            try
+            {
+                using (Harness h = new Harness())
+                {
+                    h.LogIn();
+                    Harness.Until(() => h.Comms.IMEI != null);
+
+                    // Joined as RemoteSupportWindow joins them.
+                    GatewaySimulator simulator = new GatewaySimulator(h.Comms.IMEI, "127.0.0.1", server.Port);
+                    simulator.ATCommand += sATCommand => h.Comms.SendRequest(sATCommand);
+                    simulator.Start();
+                    h.Comms.ReceiveDebugEvent += sReceived => simulator.WriteDebugLog(sReceived + "\n");
+                    h.Comms.DisableResponseProcessing = true;
+
+                    Harness.Until(() => Printed(console, output).Contains("IMEI: " + h.Gateway.IMEI + "\n"));
+                    server.SendATCommand("AT+PGPRS=\"remote.example\",\"\",\"\"");
+                    Harness.Until(() => h.Gateway.Apn == "remote.example");
+                    Harness.Until(() => Printed(console, output).Contains("+PGPRS: OK\n"));
+
+                    simulator.Stop();
+                    Harness.Until(() => Printed(console, output).Contains("DISCONNECT"));
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        static string Printed(TextWriter console, StringWriter output)
+        {
+            lock (console)
+            {
+                return output.ToString();
+            }
+        }
+    }
+}
