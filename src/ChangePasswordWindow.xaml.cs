@@ -17,9 +17,8 @@ namespace NimbusConfigurator
         public ChangePasswordWindow(GatewayComms Comms)
         {
             InitializeComponent();
-            DataContext = this;
-
             m_GatewayComms = Comms;
+            DataContext = this;
 
             System.Windows.Input.FocusManager.SetFocusedElement(this, AuthLevel);
         }
