@@ -206,7 +206,10 @@ namespace NimbusConfigurator
                 if (m_bDisableResponseProcessing)
                 {
                     m_PendingRequest = null;
-                    m_RequestsQueue.Clear();
+                    lock (m_RequestsQueue)
+                    {
+                        m_RequestsQueue.Clear();
+                    }
                 }
             }
         }
@@ -1543,23 +1546,24 @@ namespace NimbusConfigurator
                         }
                     }
 
-                    if (m_PendingRequest != null)
+                    if (m_PendingRequest is ATRequest request)
                     {
-                        Restarting = m_PendingRequest.IsRestart;
+                        Restarting = request.IsRestart;
                         // this serial port shouldn't block on writing
-                        if (SendAsync(m_PendingRequest.Command,false) == false)
+                        if (SendAsync(request.Command,false) == false)
                         {
                             // Add the request back onto the queue if there was a failure to write!
-                            SendRequest(m_PendingRequest.Command, m_PendingRequest.Handler);
+                            SendRequest(request.Command, request.Handler);
+                            m_PendingRequest = null;
                             // Sleep for small period to keep CPU usage low if there is a hardware issue
                             // NOTE: This commonly occurs when the Gateway has yet to finish boot using the send commmand method
                             Thread.Sleep(50);
                             m_ThreadSleep.Set();
                         }
-                        else if (m_PendingRequest != null)
+                        else
                         {
                             // Record when the message was sent for timeout handling later.
-                            m_PendingRequest.SentTime = DateTime.Now;
+                            request.SentTime = DateTime.Now;
                         }
                         if (m_PendingRequest?.IsRestart == true)
                         {
@@ -1813,7 +1817,7 @@ namespace NimbusConfigurator
                         if (bError == false)
                         {
                             // split the request command back into the APN settings.
-                            string[] sAPN = cmdComplete.Command.Substring("AT+PGPRS=".Length).Split(new char[] { ',' });
+                            string[] sAPN = cmdComplete.Command.Substring("AT+PGPRS=".Length).Split(new string[] { "\",\"" }, StringSplitOptions.None);
                             NetworkAPN = sAPN[0].Trim(new char[] {',' ,' ', '"'});
                             NetworkAPNUsername = sAPN[1].Trim(new char[] { ',', ' ', '"' });
                             NetworkAPNPassword = sAPN[2].Trim(new char[] { ',', ' ', '"' });
@@ -1822,7 +1826,7 @@ namespace NimbusConfigurator
                     }
                     else
                     {
-                        string[] sAPN = sData[0].Substring("+PGPRS: ".Length).Split(new char[] { ',' });
+                        string[] sAPN = sData[0].Substring("+PGPRS: ".Length).Split(new string[] { "\",\"" }, StringSplitOptions.None);
                         NetworkAPN = sAPN[0].Trim(new char[] { ',', ' ', '"' });
                         if (sAPN.Length > 1)
                         {

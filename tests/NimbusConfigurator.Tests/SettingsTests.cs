@@ -12,9 +12,10 @@ namespace NimbusConfigurator.Tests
             using (Harness h = new Harness())
             {
                 h.LogIn(2);
-                Assert.True(Harness.Call(handler => h.Comms.UpdateAPNSettings("apn.example", "bob", "pw", handler)).Item1);
-                Assert.Equal(new[] { "apn.example", "bob", "pw" }, new[] { h.Gateway.Apn, h.Gateway.ApnUser, h.Gateway.ApnPassword });
-                Assert.Equal(new[] { "apn.example", "bob", "pw" }, new[] { h.Comms.NetworkAPN, h.Comms.NetworkAPNUsername, h.Comms.NetworkAPNPassword });
+                // A comma is an ordinary character of a quoted field.
+                Assert.True(Harness.Call(handler => h.Comms.UpdateAPNSettings("apn.example", "bob,smith", "pw", handler)).Item1);
+                Assert.Equal(new[] { "apn.example", "bob,smith", "pw" }, new[] { h.Gateway.Apn, h.Gateway.ApnUser, h.Gateway.ApnPassword });
+                Assert.Equal(new[] { "apn.example", "bob,smith", "pw" }, new[] { h.Comms.NetworkAPN, h.Comms.NetworkAPNUsername, h.Comms.NetworkAPNPassword });
             }
         }
 

@@ -15,6 +15,7 @@ namespace NimbusConfigurator.Tests
                 {
                     gateway.Stats[i] = 10 + i;
                 }
+                gateway.ApnUser = "user,name";
             }))
             {
                 h.LogIn();
