@@ -163,9 +163,13 @@ namespace NimbusConfigurator
                                         }
                                         data = Encoding.ASCII.GetBytes(Message);
                                         Encrypt_DecryptData(data);
-                                        SendCommand(COMMAND.DEBUG_LOG_UPLOAD, data.Length);                                        
-                                        Stream.Write(data, 0, data.Length);
+                                        lock (Stream)
+                                        {
+                                            SendCommand(COMMAND.DEBUG_LOG_UPLOAD, data.Length);
+                                            Stream.Write(data, 0, data.Length);
+                                        }
                                         Status = ModemStatus.ResponseWait;
+                                        NextUpload = DateTime.Now;
                                     }
                                 }
                                 break;
@@ -222,7 +226,7 @@ namespace NimbusConfigurator
             StartTimer = DateTime.Now;
             Exception = null;
 
-            Stream.BeginRead(Buffer, 0, Buffer.Length, AsyncReadCallback, null);
+            Stream.BeginRead(Buffer, 0, Buffer.Length, AsyncReadCallback, Stream);
         }
 
         public void SendCommand(COMMAND command)
@@ -243,7 +247,14 @@ namespace NimbusConfigurator
         {
             OnDisconnected();
 
-            SendCommand(COMMAND.DISCONNECT);
+            try
+            {
+                SendCommand(COMMAND.DISCONNECT);
+            }
+            catch (Exception)
+            {
+                // The link is already broken, so the server cannot be told.
+            }
             var Dead = Client;
             Client = null;
             Dead.Close();
@@ -252,6 +263,9 @@ namespace NimbusConfigurator
 
         void AsyncReadCallback(IAsyncResult ar)
         {
+            // A read of an earlier link ends after that link was closed and is no part of this one.
+            if (ar.AsyncState != Stream)
+                return;
             if (ar.IsCompleted)
             {
                 try
@@ -275,7 +289,10 @@ namespace NimbusConfigurator
                                 case COMMAND.HEARTBEAT:
                                     {
                                         byte[] dataBuffer = Encoding.ASCII.GetBytes("OK");
-                                        Stream.Write(dataBuffer, 0, dataBuffer.Length);
+                                        lock (Stream)
+                                        {
+                                            Stream.Write(dataBuffer, 0, dataBuffer.Length);
+                                        }
                                     }
                                     break;
                                 case COMMAND.AT_CMD:
@@ -289,6 +306,12 @@ namespace NimbusConfigurator
                             }
                         }
                     }
+                    else
+                    {
+                        // The server closed the link.
+                        Exception = new Exception("Connection closed!");
+                        return;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -299,7 +322,7 @@ namespace NimbusConfigurator
             {
                 try
                 {
-                    Stream.BeginRead(Buffer, 0, Buffer.Length, AsyncReadCallback, null);
+                    Stream.BeginRead(Buffer, 0, Buffer.Length, AsyncReadCallback, Stream);
                     
                 }
                 catch (Exception e2)

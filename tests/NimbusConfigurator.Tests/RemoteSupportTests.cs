@@ -1,5 +1,9 @@
 extern alias stubs;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using stubs::StandIns;
 using Xunit;
 
@@ -39,6 +43,36 @@ namespace NimbusConfigurator.Tests
             }
             finally
             {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void ALinkTheServerClosesIsSeenAsLostAndJoinedAgain()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            GatewaySimulator simulator = new GatewaySimulator("350000000000001", "127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+            int iDisconnects = 0;
+            simulator.Disconnected += connectedTime => Interlocked.Increment(ref iDisconnects);
+            try
+            {
+                simulator.Start();
+                using (TcpClient link = server.AcceptTcpClient())
+                {
+                    // Takes the AUTHENTICATE packet and answers it, then closes the link.
+                    byte[] header = new byte[4];
+                    link.GetStream().ReadExactly(header);
+                    link.GetStream().ReadExactly(new byte[header[1]]);
+                    link.GetStream().Write(Encoding.ASCII.GetBytes("OK"));
+                    Thread.Sleep(200);
+                }
+                Harness.Until(() => iDisconnects == 1, 10);
+                Harness.Until(() => server.Pending(), 10);
+            }
+            finally
+            {
+                simulator.Stop();
                 server.Stop();
             }
         }
