@@ -71,7 +71,7 @@ namespace NimbusConfigurator
 
         private void Password_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return)
+            if ((e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return) && Change.IsEnabled)
             {
                 Change_Click(this, null);
             }

@@ -161,7 +161,7 @@ namespace NimbusConfigurator
             
         private void Password_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && Login.IsEnabled)
             {
                 // Enter runs the same checks as the button, and passing null works because
                 // Login_Click never reads its event args.

@@ -356,6 +356,10 @@ namespace NimbusConfigurator.ViewModel
         private bool validateIP(string sIP, bool bNotEmpty, string sField)
         {
             IPAddress IP;
+            if ((bNotEmpty == false) && string.IsNullOrEmpty(sIP))
+            {
+                return true;
+            }
             if(!IPAddress.TryParse(sIP, out IP) || IP.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
             {
                 MessageBox.Show("Invalid IP address, it must be in the format x.x.x.x where x must be 0-255", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -374,6 +378,8 @@ namespace NimbusConfigurator.ViewModel
         #region Dispose Code
        protected override void OnDispose()
         {
+            m_RefreshTimer?.Stop();
+            m_GatewayComms.PropertyChanged -= GatewayComms_PropertyChanged;
             m_GatewayComms.Stop();
             base.OnDispose();
         }
