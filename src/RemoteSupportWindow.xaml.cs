@@ -6,7 +6,7 @@ using System.Windows.Threading;
 namespace NimbusConfigurator
 {
     /// <summary>
-    /// Interaction logic for ReportSupportWindow.xaml
+    /// Interaction logic for RemoteSupportWindow.xaml
     /// </summary>
     public partial class RemoteSupportWindow : Window
     {
