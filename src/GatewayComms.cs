@@ -171,7 +171,7 @@ namespace NimbusConfigurator
                m_sCCID, m_sSIMStatus, m_sSIMRegistered;
         bool? m_bHasEthernet;
         string m_sEthernetMAC, m_sEthernetIP, m_sEthernetSubnet, m_sEthernetGateway, m_sEthernetDNS1, m_sEthernetDNS2;
-        EthernetMode? m_bEthernetSetDHCP;
+        EthernetMode? m_EthernetSetDHCP;
         string m_sEthernetSetIP, m_sEthernetSetSubnet, m_sEthernetSetGateway, m_sEthernetSetDNS1, m_sEthernetSetDNS2;
         string m_sDebugLogLevel, m_sDebugUploadLevel;
         string m_sGatewayMode;
@@ -766,15 +766,15 @@ namespace NimbusConfigurator
         {
             get 
             {
-                if(m_bEthernetSetDHCP == null)
+                if(m_EthernetSetDHCP == null)
                 {
                     SendRequest("AT+PETHER?");
                 }
-                return m_bEthernetSetDHCP??EthernetMode.DHCP; 
+                return m_EthernetSetDHCP??EthernetMode.DHCP; 
             }
             protected set
             {
-                m_bEthernetSetDHCP = value;
+                m_EthernetSetDHCP = value;
                 OnPropertyChanged("EthernetSetDHCP");
                 OnPropertyChanged("EthernetSetStatic");
             }
@@ -1240,7 +1240,7 @@ namespace NimbusConfigurator
             m_sEthernetGateway = null;
             m_sEthernetDNS1 = null;
             m_sEthernetDNS2 = null;
-            m_bEthernetSetDHCP = null;
+            m_EthernetSetDHCP = null;
             m_sEthernetSetIP = null;
             m_sEthernetSetSubnet = null;
             m_sEthernetSetGateway = null;
@@ -1391,7 +1391,7 @@ namespace NimbusConfigurator
             {
                 log = File.AppendText(sDesktop + "/GatewayConfigTool.log");
             }
-            List<string> m_SerialPorts = new List<string>();
+            List<string> serialPorts = new List<string>();
             try
             {
                 if (log != null)
@@ -1408,12 +1408,12 @@ namespace NimbusConfigurator
                             string sPortName = registryKey.GetValue(name).ToString();
                             if (name.Contains("WCM_USB_PORT"))
                             {
-                                SerialPort sTestPort = new SerialPort(sPortName);
+                                SerialPort testPort = new SerialPort(sPortName);
                                 try
                                 {
-                                    sTestPort.Open();
-                                    sTestPort.Close();
-                                    m_SerialPorts.Add(sPortName);
+                                    testPort.Open();
+                                    testPort.Close();
+                                    serialPorts.Add(sPortName);
                                 }
                                 catch
                                 {
@@ -1441,12 +1441,12 @@ namespace NimbusConfigurator
                         }
                         if (sPortString.Contains("Sierra Wireless AT Command Port (UMTS)"))
                         {
-                            SerialPort sTestPort = new SerialPort(sPortName);
+                            SerialPort testPort = new SerialPort(sPortName);
                             try
                             {
-                                sTestPort.Open();
-                                sTestPort.Close();
-                                m_SerialPorts.Add(sPortName);
+                                testPort.Open();
+                                testPort.Close();
+                                serialPorts.Add(sPortName);
                             }
                             catch (Exception ex)
                             {
@@ -1474,7 +1474,7 @@ namespace NimbusConfigurator
             {
                 log.Close();
             }
-            return m_SerialPorts.ToArray();
+            return serialPorts.ToArray();
         }
 
         /// <summary>

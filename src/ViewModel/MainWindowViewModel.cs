@@ -762,10 +762,10 @@ namespace NimbusConfigurator.ViewModel
             {
                 return;
             }
-            m_GatewayComms.ADAMScan(PingASCANCallback);
+            m_GatewayComms.ADAMScan(ADAMScanCallback);
         }
 
-        private void PingASCANCallback(bool bSuccessful, string sError)
+        private void ADAMScanCallback(bool bSuccessful, string sError)
         {
             if (bSuccessful == false)
             {
