@@ -1880,14 +1880,10 @@ namespace NimbusConfigurator
                 }
                 else if (sLine.StartsWith("+PSCL:"))
                 {
-                    string sServer1 = sData[0].Substring("+PSCL: 1, ".Length).Trim(new char[] { '(', ')' });
-                    Server1 = sServer1;
-                    string sServer2 = sData[1].Substring("+PSCL: 2, ".Length).Trim(new char[] { '(', ')' });
-                    Server2 = sServer2;
-                    string sServer3 = sData[2].Substring("+PSCL: 3, ".Length).Trim(new char[] { '(', ')' });
-                    Server3 = sServer3;
-                    string sServer4 = sData[3].Substring("+PSCL: 4, ".Length).Trim(new char[] { '(', ')' });
-                    Server4 = sServer4;
+                    Server1 = sData[0].Substring("+PSCL: 1, ".Length).Trim(new char[] { '(', ')' });
+                    Server2 = sData[1].Substring("+PSCL: 2, ".Length).Trim(new char[] { '(', ')' });
+                    Server3 = sData[2].Substring("+PSCL: 3, ".Length).Trim(new char[] { '(', ')' });
+                    Server4 = sData[3].Substring("+PSCL: 4, ".Length).Trim(new char[] { '(', ')' });
                 }               
                 else if (sLine.StartsWith("+PCSQ:"))
                 {
@@ -1979,10 +1975,8 @@ namespace NimbusConfigurator
                         int iNetmask = sData[iOffset].IndexOf(" Netmask: ");
                         if (iNetmask != -1)
                         {
-                            string sIP = sData[iOffset].Substring(iIndex, iNetmask - iIndex);
-                            EthernetIP = sIP;
-                            string sNetmask = sData[iOffset].Substring(iNetmask + " Netmask: ".Length);
-                            EthernetSubnet = sNetmask;
+                            EthernetIP = sData[iOffset].Substring(iIndex, iNetmask - iIndex);
+                            EthernetSubnet = sData[iOffset].Substring(iNetmask + " Netmask: ".Length);
                         }
                         else
                         {

@@ -685,10 +685,8 @@ namespace NimbusConfigurator.ViewModel
                     return;
                 }
 
-                string sFilename = dlg.FileName;
-
                 m_RefreshTimer.Stop();
-                m_GatewayComms.FlashFirmware(sFilename, FirmwareUpdateCallback);
+                m_GatewayComms.FlashFirmware(dlg.FileName, FirmwareUpdateCallback);
             }
 
         }
